@@ -1,0 +1,26 @@
+using System.Net.Http;
+using System.Web.Http;
+using Serilog;
+using ZKAccessPush.Core.Entity;
+using ZKAccessPush.Core.Helpers;
+
+namespace ZKAccessPush.Core.Controller
+{
+    /// <summary>
+    /// Accepts command results from the terminal and always answers OK; the body and query are read
+    /// but not used.
+    /// </summary>
+    public class DeviceCmdController : ApiController
+    {
+        public IHttpActionResult Post(string sn)
+        {
+            Log.Verbose("devicecmd POST :{Request.Content.ReadAsStringAsync().Result}",
+                Request.Content.ReadAsStringAsync().Result);
+            var content = Request.Content.ReadAsStringAsync().Result;
+            var pairs = Request.GetQueryNameValuePairs();
+
+            var message = "OK";
+            return Ok(message);
+        }
+    }
+}
