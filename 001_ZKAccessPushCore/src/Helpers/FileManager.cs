@@ -52,8 +52,8 @@ namespace ZKAccessPush.Core.Helpers
         
         public static string GetWorkingPath()
         {
-            // Splits on backslash and drops the last part, the exe name, leaving its folder.
-            var workingPath = Assembly.GetEntryAssembly().Location.Split(new char[] { '\\' });
+            // Splits on backslash or slash and drops the last part, the exe name, leaving its folder.
+            var workingPath = Assembly.GetEntryAssembly().Location.Split(new char[] { '\\', '/' });
             var actualPath = string.Empty;
             for (int index = 0; index < workingPath.Length - 1; index++)
             {
