@@ -1,0 +1,85 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using Xunit;
+using ZKAccessPush.Core;
+using ZKAccessPush.Core.Entity;
+
+namespace ZKAccessPush.Tests
+{
+    /// <summary>
+    /// The test config turns slave devices on and takes stamp types per device; ServiceFixture
+    /// writes the mapping files.
+    /// </summary>
+    [Collection("service")]
+    public class RuleTests
+    {
+        private readonly ServiceFixture service;
+
+        public RuleTests(ServiceFixture service)
+        {
+            this.service = service;
+        }
+
+        [Fact]
+        public void StampTypeComesFromTheDeviceListAndIgnoredDevicesTakeEveryUpload()
+        {
+            Assert.Equal(AttendanceStampType.Ignore, Repository.Instance().GetAttendanceStampType("IGN1"));
+            Assert.Equal(AttendanceStampType.Use, Repository.Instance().GetAttendanceStampType("USE1"));
+            Assert.Equal(AttendanceStampType.Use, Repository.Instance().GetAttendanceStampType("UNLISTED"));
+
+            Repository.Instance().UpdateDeviceStampInfo("IGN1", "ATTLOG", 50);
+            Assert.Contains("\r\nAttStamp=2147483646\r\n", service.Get("iclock/cdata?SN=IGN1&options=all&pushver=2.4.1&language=69"));
+
+            var body = "7\t2026-12-13 09:00:00\t0\t1\t0\t0\n";
+            service.WaitForNextSecond();
+            service.Post("iclock/cdata?SN=IGN1&table=ATTLOG&Stamp=1", body);
+            service.WaitForNextSecond();
+            service.Post("iclock/cdata?SN=IGN1&table=ATTLOG&Stamp=1", body);
+            Assert.Equal(2, WebJobTests.Lines(Repository.Instance().MainFilename, "IGN1").Length);
+        }
+
+        [Fact]
+        public void DirectionComesFromTheStateMapOrTheSlaveMapByVerifyMode()
+        {
+            var repository = Repository.Instance();
+            // Face, fingerprint and unknown modes are the master device: the state map applies.
+            Assert.Equal("2", repository.GetDirection("1", "111", "SLAVE1"));
+            Assert.Equal("2", repository.GetDirection("1", "110", "SLAVE1"));
+            Assert.Equal("1", repository.GetDirection("4", "1", "SLAVE1"));
+            Assert.Equal("1", repository.GetDirection("99", "1", "SLAVE1"));
+            // Card, QR and vein modes are the slave device: its serial's entry, else the global value.
+            Assert.Equal("3", repository.GetDirection("1", "101", "SLAVE1"));
+            Assert.Equal("3", repository.GetDirection("1", "112", "SLAVE1"));
+            Assert.Equal("9", repository.GetDirection("1", "113", "OTHER"));
+        }
+
+        [Fact]
+        public void InsertTakesTheMappedDeviceCutToTenAndTheMaskedCard()
+        {
+            var cmd = new SqlCommand();
+            cmd.Parameters.Add(new SqlParameter("@cardNo", SqlDbType.VarChar));
+            cmd.Parameters.Add(new SqlParameter("@dt", SqlDbType.DateTime));
+            cmd.Parameters.Add(new SqlParameter("@io", SqlDbType.VarChar));
+            cmd.Parameters.Add(new SqlParameter("@deviceId", SqlDbType.VarChar));
+
+            new AttendanceItem("DEV1", "42", "1", "1", new DateTime(2026, 12, 13, 8, 7, 9)).AssignParameters(cmd, "0000000000");
+            Assert.Equal("0000000042", cmd.Parameters["@cardNo"].Value);
+            Assert.Equal("2", cmd.Parameters["@io"].Value);
+            Assert.Equal("E-ENTRANCE", cmd.Parameters["@deviceId"].Value);
+
+            new AttendanceItem("UNMAPPED", "42", "1", "1", DateTime.Now).AssignParameters(cmd, "0000000000");
+            Assert.Equal("UNMAPPED", cmd.Parameters["@deviceId"].Value);
+        }
+
+        [Fact]
+        public void LineWithFewerThanSixFieldsIsSkipped()
+        {
+            service.WaitForNextSecond();
+            service.Post("iclock/cdata?SN=DEV2&table=ATTLOG&Stamp=2",
+                "5\t2026-12-13 10:00:00\t0\t1\t0\n6\t2026-12-13 10:05:00\t0\t1\t0\t0\n");
+
+            Assert.Equal(new[] { "1;2612131005;0000000006;DEV2" }, WebJobTests.Lines(Repository.Instance().MainFilename, "DEV2"));
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using Microsoft.Owin.Hosting;
+using Xunit;
+using ZKAccessPush.Core;
+
+namespace ZKAccessPush.Tests
+{
+    /// <summary>
+    /// Starts the web server as MainServiceBase.OnStart does, over fresh stamps and output files and
+    /// known mapping files in the test output folder, the folder the tests run in.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        private readonly IDisposable webApp;
+        private readonly HttpClient client;
+
+        public static void Main()
+        {
+        }
+
+        public ServiceFixture()
+        {
+            // The test host has no entry assembly, and FileManager keeps its queue beside it; running
+            // this exe's empty Main makes it the entry assembly.
+            AppDomain.CurrentDomain.ExecuteAssembly(typeof(ServiceFixture).Assembly.Location);
+
+            File.Delete("DeviceStampInfo.json");
+            File.Delete("attendance.txt");
+            File.Delete("attendance-mirror.txt");
+            File.WriteAllText("DeviceMapping.json", "{ \"DEV1\": \"NORTHGATE-ENTRANCE\" }");
+            File.WriteAllText("SlaveDeviceAttendanceStateMapping.json", "{ \"SLAVE1\": \"3\" }");
+            File.WriteAllText("AttendanceStampPerDevice.json", "{ \"IGN1\": \"Ignore\", \"USE1\": \"Use\" }");
+
+            var url = ConfigurationManager.AppSettings["WEB_SERVER_ADDRESS"];
+            webApp = WebApp.Start<Startup>(url);
+            client = new HttpClient { BaseAddress = new Uri(url) };
+        }
+
+        public string Get(string path)
+        {
+            return client.GetStringAsync(path).Result;
+        }
+
+        public string Post(string path, string body)
+        {
+            var response = client.PostAsync(path, new StringContent(body)).Result;
+            response.EnsureSuccessStatusCode();
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>
+        /// Queue files are named to the second, and a second upload in the same second fails on the
+        /// existing name.
+        /// </summary>
+        public void WaitForNextSecond()
+        {
+            Thread.Sleep(1000 - DateTime.Now.Millisecond);
+        }
+
+        public void Dispose()
+        {
+            client.Dispose();
+            webApp.Dispose();
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
