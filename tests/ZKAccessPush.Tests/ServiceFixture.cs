@@ -1,20 +1,26 @@
 using System;
 using System.Configuration;
+using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
 using Microsoft.Owin.Hosting;
+using SqlServerStandIn;
 using Xunit;
 using ZKAccessPush.Core;
 
 namespace ZKAccessPush.Tests
 {
     /// <summary>
-    /// Starts the web server as MainServiceBase.OnStart does, over fresh stamps and output files and
-    /// known mapping files in the test output folder, the folder the tests run in.
+    /// Starts the SQL Server stand-in, then the web server as MainServiceBase.OnStart does, over fresh
+    /// stamps and output files and known mapping files in the test output folder, the folder the
+    /// tests run in.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
+        public const string RowsFile = "dbo-rows.txt";
+
+        private readonly TdsServer sqlServer;
         private readonly IDisposable webApp;
         private readonly HttpClient client;
 
@@ -31,9 +37,14 @@ namespace ZKAccessPush.Tests
             File.Delete("DeviceStampInfo.json");
             File.Delete("attendance.txt");
             File.Delete("attendance-mirror.txt");
-            File.WriteAllText("DeviceMapping.json", "{ \"DEV1\": \"NORTHGATE-ENTRANCE\" }");
+            File.Delete(RowsFile);
+            File.WriteAllText("DeviceMapping.json", "{ \"DEV1\": \"NORTHGATE-ENTRANCE\", \"DB1\": \"SOUTHGATE-LOADING-DOCK\" }");
             File.WriteAllText("SlaveDeviceAttendanceStateMapping.json", "{ \"SLAVE1\": \"3\" }");
             File.WriteAllText("AttendanceStampPerDevice.json", "{ \"IGN1\": \"Ignore\", \"USE1\": \"Use\" }");
+
+            // Repository connects once, when it is first used, so the stand-in is up before that.
+            var sqlAddress = new SqlConnectionStringBuilder(ConfigurationManager.AppSettings["SQL_SERVER"]).DataSource;
+            sqlServer = new TdsServer(int.Parse(sqlAddress.Split(',')[1]), RowsFile);
 
             var url = ConfigurationManager.AppSettings["WEB_SERVER_ADDRESS"];
             webApp = WebApp.Start<Startup>(url);
@@ -65,6 +76,7 @@ namespace ZKAccessPush.Tests
         {
             client.Dispose();
             webApp.Dispose();
+            sqlServer.Dispose();
         }
     }
 
