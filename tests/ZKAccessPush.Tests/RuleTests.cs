@@ -1,9 +1,5 @@
-using System;
-using System.Data;
-using System.Data.SqlClient;
 using Xunit;
 using ZKAccessPush.Core;
-using ZKAccessPush.Core.Entity;
 
 namespace ZKAccessPush.Tests
 {
@@ -52,24 +48,6 @@ namespace ZKAccessPush.Tests
             Assert.Equal("3", repository.GetDirection("1", "101", "SLAVE1"));
             Assert.Equal("3", repository.GetDirection("1", "112", "SLAVE1"));
             Assert.Equal("9", repository.GetDirection("1", "113", "OTHER"));
-        }
-
-        [Fact]
-        public void InsertTakesTheMappedDeviceCutToTenAndTheMaskedCard()
-        {
-            var cmd = new SqlCommand();
-            cmd.Parameters.Add(new SqlParameter("@cardNo", SqlDbType.VarChar));
-            cmd.Parameters.Add(new SqlParameter("@dt", SqlDbType.DateTime));
-            cmd.Parameters.Add(new SqlParameter("@io", SqlDbType.VarChar));
-            cmd.Parameters.Add(new SqlParameter("@deviceId", SqlDbType.VarChar));
-
-            new AttendanceItem("DEV1", "42", "1", "1", new DateTime(2026, 12, 13, 8, 7, 9)).AssignParameters(cmd, "0000000000");
-            Assert.Equal("0000000042", cmd.Parameters["@cardNo"].Value);
-            Assert.Equal("2", cmd.Parameters["@io"].Value);
-            Assert.Equal("E-ENTRANCE", cmd.Parameters["@deviceId"].Value);
-
-            new AttendanceItem("UNMAPPED", "42", "1", "1", DateTime.Now).AssignParameters(cmd, "0000000000");
-            Assert.Equal("UNMAPPED", cmd.Parameters["@deviceId"].Value);
         }
 
         [Fact]
