@@ -525,6 +525,8 @@ namespace ZKAccessPush.Core
             {
                 using (var transactionScope = new TransactionScope())
                 {
+                    // The connection was opened before the scope, so it is enlisted by hand.
+                    sqlServerConnection.EnlistTransaction(Transaction.Current);
                     using (var cmd = sqlServerConnection.CreateCommand())
                     {
                         PrepareCommand(cmd, INSERT_STATMENT);

@@ -1,7 +1,8 @@
 // Stand-in for SQL Server. It speaks as much TDS as System.Data.SqlClient uses to open a connection
 // and run a parameterized INSERT through sp_executesql: no encryption, any login, and parameters of
-// types varchar, nvarchar and datetime. Each inserted row is appended as a line to the rows file: the
-// table, then column=value for each column, tab separated. Anything else is answered with an error.
+// types varchar, nvarchar and datetime, inside a transaction or not. Each inserted row is appended as a
+// line to the rows file, at once or when its transaction commits: the table, then column=value for each
+// column, tab separated. Anything else is answered with an error.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,8 +18,9 @@ namespace SqlServerStandIn
 {
     public class TdsServer : IDisposable
     {
-        private const byte PreLogin = 0x12, Login7 = 0x10, Rpc = 0x03, TabularResult = 0x04;
+        private const byte PreLogin = 0x12, Login7 = 0x10, Rpc = 0x03, TransactionManager = 0x0E, TabularResult = 0x04;
         private const byte DoneToken = 0xFD, DoneProcToken = 0xFE;
+        private const ushort BeginTransaction = 5, CommitTransaction = 7, RollbackTransaction = 8;
         private const ushort DoneError = 0x02, DoneCount = 0x10, InsertCommand = 0xC3, ExecuteSqlProcId = 10;
         // Latin1_General_CI_AS: LCID 1033, code page 1252.
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
@@ -28,6 +30,7 @@ namespace SqlServerStandIn
         private readonly TcpListener listener;
         private readonly string rowsFile;
         private readonly object rowsLock = new object();
+        private long transactionCount;
 
         public static void Main(string[] args)
         {
@@ -74,6 +77,8 @@ namespace SqlServerStandIn
                 var stream = client.GetStream();
                 byte type;
                 byte[] message;
+                // Rows of the open transaction, or null outside one; a connection that ends drops them.
+                List<string> transaction = null;
                 while (ReadMessage(stream, out type, out message))
                 {
                     var reply = new TdsWriter();
@@ -82,7 +87,9 @@ namespace SqlServerStandIn
                     else if (type == Login7)
                         LoginReply(reply);
                     else if (type == Rpc)
-                        RpcReply(message, reply);
+                        RpcReply(message, reply, transaction);
+                    else if (type == TransactionManager)
+                        transaction = TransactionReply(message, reply, transaction);
                     else
                         reply.Error("The stand-in takes no TDS message of type " + type + ".", DoneToken);
                     Send(stream, reply.ToArray());
@@ -169,7 +176,39 @@ namespace SqlServerStandIn
             reply.Done(DoneToken, 0, 0, 0);
         }
 
-        private void RpcReply(byte[] message, TdsWriter reply)
+        /// <summary>
+        /// Begin, commit or rollback of the connection's one transaction; returns the rows it then holds.
+        /// </summary>
+        private List<string> TransactionReply(byte[] message, TdsWriter reply, List<string> transaction)
+        {
+            var request = new TdsReader(message);
+            request.Skip(request.Int() - 4);
+            var requestType = request.UShort();
+            if (requestType == BeginTransaction && transaction == null)
+            {
+                reply.TransactionChange(8, Interlocked.Increment(ref transactionCount));
+                transaction = new List<string>();
+            }
+            else if ((requestType == CommitTransaction || requestType == RollbackTransaction) && transaction != null)
+            {
+                if (requestType == CommitTransaction)
+                    lock (rowsLock)
+                    {
+                        File.AppendAllLines(rowsFile, transaction);
+                    }
+                reply.TransactionChange(requestType == CommitTransaction ? (byte)9 : (byte)10, 0);
+                transaction = null;
+            }
+            else
+            {
+                reply.Error("The stand-in takes begin, commit and rollback of one transaction at a time.", DoneToken);
+                return transaction;
+            }
+            reply.Done(DoneToken, 0, 0, 0);
+            return transaction;
+        }
+
+        private void RpcReply(byte[] message, TdsWriter reply, List<string> transaction)
         {
             try
             {
@@ -201,10 +240,13 @@ namespace SqlServerStandIn
                     throw new NotSupportedException("Each column takes one parameter that the call sends.");
 
                 var row = statement.Groups[1].Value + string.Concat(columns.Select((c, i) => "\t" + c + "=" + Format(values[names[i]])));
-                lock (rowsLock)
-                {
-                    File.AppendAllText(rowsFile, row + Environment.NewLine);
-                }
+                if (transaction != null)
+                    transaction.Add(row);
+                else
+                    lock (rowsLock)
+                    {
+                        File.AppendAllText(rowsFile, row + Environment.NewLine);
+                    }
                 reply.Done(DoneProcToken, DoneCount, InsertCommand, 1);
             }
             catch (Exception ex)
@@ -307,6 +349,25 @@ namespace SqlServerStandIn
                 UShort(command);
                 Int((int)count);
                 Int((int)(count >> 32));
+            }
+
+            /// <summary>
+            /// ENVCHANGE of a transaction: the new descriptor on begin; commit and rollback send none.
+            /// </summary>
+            public void TransactionChange(byte type, long descriptor)
+            {
+                Bytes(0xE3);
+                UShort(descriptor != 0 ? 11 : 3);
+                Bytes(type);
+                if (descriptor != 0)
+                {
+                    Bytes(8);
+                    Int((int)descriptor);
+                    Int((int)(descriptor >> 32));
+                }
+                else
+                    Bytes(0);
+                Bytes(0);
             }
 
             /// <summary>

@@ -41,5 +41,29 @@ namespace ZKAccessPush.Tests
             Assert.Contains("dbo.IO\tio_card=0000000077\tio_dt=2026-12-13 11:00:00.000\tio_io=2\tcc_pos=ADING-DOCK",
                 File.ReadAllLines(ServiceFixture.RowsFile));
         }
+
+        [Fact]
+        public void QueueFileThatFailsPartWayStoresNoRowAndStaysQueued()
+        {
+            var queued = FileManager.GetQueueFiles().ToList();
+            // SQL Server's datetime starts in 1753, so the second insert fails after the first.
+            service.Post("iclock/cdata?SN=DB2&table=ATTLOG&Stamp=2",
+                "78\t2026-12-13 12:00:00\t1\t1\t0\t0\n79\t1700-12-13 12:00:00\t1\t1\t0\t0\n");
+            var queueFile = Assert.Single(FileManager.GetQueueFiles().Except(queued));
+
+            Repository.Instance().StartPolling();
+            try
+            {
+                Thread.Sleep(3000);
+            }
+            finally
+            {
+                Repository.Instance().EndPolling();
+            }
+
+            Assert.True(File.Exists(queueFile));
+            FileManager.DeleteQueueFile(queueFile);
+            Assert.DoesNotContain("io_card=0000000078", File.Exists(ServiceFixture.RowsFile) ? File.ReadAllText(ServiceFixture.RowsFile) : "");
+        }
     }
 }
