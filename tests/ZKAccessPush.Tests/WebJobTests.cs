@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using Xunit;
 using ZKAccessPush.Core;
 using ZKAccessPush.Core.Helpers;
@@ -53,6 +54,9 @@ namespace ZKAccessPush.Tests
             Assert.Equal("OK", service.Post(upload, body));
             Assert.Equal(expected, Lines(Repository.Instance().MainFilename, "NORTHGATE-ENTRANCE"));
             Assert.Single(FileManager.GetQueueFiles().Except(queued));
+
+            Assert.Throws<HttpRequestException>(() => service.Post("iclock/cdata?SN=DEV1&table=ATTLOG&Stamp=6", "44\t2026-12-13 8:07:09\t0\t1\t0\t0\n"));
+            Assert.Equal(5, Repository.Instance().ReadDeviceStampInfo()["DEV1-ATTLOG"].StampValue);
         }
 
         [Fact]

@@ -189,11 +189,11 @@ namespace ZKAccessPush.Core.Controller
                 if (currentStamp < stampValue)
                 {
                     Log.Information("We are lagging behind. Do process values");
-                    // The stamp is saved before the content is written, so a failure while writing
-                    // still counts this upload as received.
-                    Repository.Instance().UpdateDeviceStampInfo(sn, table, stampValue);
+                    // The stamp is saved after the content is written, so a failure while writing
+                    // leaves the upload to be resent.
                     if (table == "ATTLOG")
                         ProcessContent(sn, content);
+                    Repository.Instance().UpdateDeviceStampInfo(sn, table, stampValue);
                 }
                 else
                 {
