@@ -21,7 +21,6 @@ namespace ZKAccessPush.Tests
         [Fact]
         public void QueuedPunchIsStoredIntoDboIoOnTheNextTick()
         {
-            service.WaitForNextSecond();
             service.Post("iclock/cdata?SN=DB1&table=ATTLOG&Stamp=2", "77\t2026-12-13 11:00:00\t1\t1\t0\t0\n");
             Assert.NotEmpty(FileManager.GetQueueFiles());
 

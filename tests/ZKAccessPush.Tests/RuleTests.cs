@@ -27,10 +27,9 @@ namespace ZKAccessPush.Tests
             Repository.Instance().UpdateDeviceStampInfo("IGN1", "ATTLOG", 50);
             Assert.Contains("\r\nAttStamp=2147483646\r\n", service.Get("iclock/cdata?SN=IGN1&options=all&pushver=2.4.1&language=69"));
 
+            // The two uploads come within a second, and each gets its own queue file.
             var body = "7\t2026-12-13 09:00:00\t0\t1\t0\t0\n";
-            service.WaitForNextSecond();
             service.Post("iclock/cdata?SN=IGN1&table=ATTLOG&Stamp=1", body);
-            service.WaitForNextSecond();
             service.Post("iclock/cdata?SN=IGN1&table=ATTLOG&Stamp=1", body);
             Assert.Equal(2, WebJobTests.Lines(Repository.Instance().MainFilename, "IGN1").Length);
         }
@@ -53,7 +52,6 @@ namespace ZKAccessPush.Tests
         [Fact]
         public void LineWithFewerThanSixFieldsIsSkipped()
         {
-            service.WaitForNextSecond();
             service.Post("iclock/cdata?SN=DEV2&table=ATTLOG&Stamp=2",
                 "5\t2026-12-13 10:00:00\t0\t1\t0\n6\t2026-12-13 10:05:00\t0\t1\t0\t0\n");
 

@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http;
-using System.Threading;
 using Microsoft.Owin.Hosting;
 using SqlServerStandIn;
 using Xunit;
@@ -61,15 +60,6 @@ namespace ZKAccessPush.Tests
             var response = client.PostAsync(path, new StringContent(body)).Result;
             response.EnsureSuccessStatusCode();
             return response.Content.ReadAsStringAsync().Result;
-        }
-
-        /// <summary>
-        /// Queue files are named to the second, and a second upload in the same second fails on the
-        /// existing name.
-        /// </summary>
-        public void WaitForNextSecond()
-        {
-            Thread.Sleep(1000 - DateTime.Now.Millisecond);
         }
 
         public void Dispose()

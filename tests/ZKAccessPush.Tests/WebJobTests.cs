@@ -40,7 +40,6 @@ namespace ZKAccessPush.Tests
             var queued = FileManager.GetQueueFiles().ToList();
             var upload = "iclock/cdata?SN=DEV1&table=ATTLOG&Stamp=5";
             var body = "42\t2026-12-13 08:07:09\t0\t1\t0\t0\n43\t2026-12-13 17:01:00\t1\t1\t0\t0\n";
-            service.WaitForNextSecond();
 
             Assert.Equal("OK", service.Post(upload, body));
             Assert.Equal(5, Repository.Instance().ReadDeviceStampInfo()["DEV1-ATTLOG"].StampValue);
@@ -50,7 +49,6 @@ namespace ZKAccessPush.Tests
             var queueFile = Assert.Single(FileManager.GetQueueFiles().Except(queued));
             Assert.Equal(new[] { "42", "43" }, FileManager.GetAttendanceItemsFromQueueFile(queueFile).Select(item => item.UserId));
 
-            service.WaitForNextSecond();
             Assert.Equal("OK", service.Post(upload, body));
             Assert.Equal(expected, Lines(Repository.Instance().MainFilename, "NORTHGATE-ENTRANCE"));
             Assert.Single(FileManager.GetQueueFiles().Except(queued));

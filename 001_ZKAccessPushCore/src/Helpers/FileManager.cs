@@ -107,17 +107,17 @@ namespace ZKAccessPush.Core.Helpers
         }
 
         /// <summary>
-        /// Second-level names can repeat for two batches in the same second, and the sn argument is
-        /// not used in the name.
+        /// Names are to the second with a unique suffix, so two batches in the same second get two
+        /// files; the sn argument is not used in the name.
         /// </summary>
         public static string GetDestFilename(string sn, bool isTemp)
         {
             var currentDate = DateTime.Now;
             var queueFileExtension = GetQueueFileExtension(isTemp);
-            return string.Format("ZKPush_{0}_{1}_{2}-{3}_{4}_{5}.{6}",
+            return string.Format("ZKPush_{0}_{1}_{2}-{3}_{4}_{5}_{6}.{7}",
                 currentDate.Year, currentDate.Month, currentDate.Day,
                 currentDate.Hour, currentDate.Minute, currentDate.Second,
-                queueFileExtension);
+                Guid.NewGuid().ToString("N"), queueFileExtension);
         }
 
         /// <summary>
