@@ -101,8 +101,9 @@ namespace ZKAccessPush.Core
             InitializeSlaveDeviceAttendanceStateMapping();
             InitializeAttendanceStampTypePerDevice();
 
-            // A missing or failing SQL_SERVER setting is not fatal: the connection stays null,
-            // IsSQLReady returns false and queued files just wait on disk.
+            // A missing SQL_SERVER setting is not fatal: the connection stays null, IsSQLReady
+            // returns false and queued files just wait on disk. A server that fails to open here is
+            // tried again by IsSQLReady.
             sqlServer = ConfigurationManager.AppSettings["SQL_SERVER"];
             try
             {
@@ -264,11 +265,13 @@ namespace ZKAccessPush.Core
         #region Database Connectivity Operations.
 
         /// <summary>
-        /// Reopens a connection that has gone closed, so one dropped connection does not stop later
-        /// polls; an Open failure is not caught here.
+        /// Reopens a connection that has gone closed, or makes the one that failed at start, so one
+        /// dropped connection does not stop later polls; an Open failure is not caught here.
         /// </summary>
         public bool IsSQLReady()
         {
+            if (sqlServerConnection == null && !string.IsNullOrWhiteSpace(sqlServer))
+                sqlServerConnection = SqlHelper.GetConnection(sqlServer);
             if (sqlServerConnection != null)
             {
                 if (sqlServerConnection.State == ConnectionState.Closed)

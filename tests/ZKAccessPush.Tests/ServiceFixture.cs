@@ -11,7 +11,7 @@ using ZKAccessPush.Core;
 namespace ZKAccessPush.Tests
 {
     /// <summary>
-    /// Starts the SQL Server stand-in, then the web server as MainServiceBase.OnStart does, over fresh
+    /// Starts the repository, the SQL Server stand-in and the web server as MainServiceBase.OnStart does, over fresh
     /// stamps and output files and known mapping files in the test output folder, the folder the
     /// tests run in.
     /// </summary>
@@ -41,7 +41,9 @@ namespace ZKAccessPush.Tests
             File.WriteAllText("SlaveDeviceAttendanceStateMapping.json", "{ \"SLAVE1\": \"3\" }");
             File.WriteAllText("AttendanceStampPerDevice.json", "{ \"IGN1\": \"Ignore\", \"USE1\": \"Use\" }");
 
-            // Repository connects once, when it is first used, so the stand-in is up before that.
+            // The stand-in comes up after Repository has first tried to connect, as a database that
+            // starts after the service.
+            Repository.Instance();
             var sqlAddress = new SqlConnectionStringBuilder(ConfigurationManager.AppSettings["SQL_SERVER"]).DataSource;
             sqlServer = new TdsServer(int.Parse(sqlAddress.Split(',')[1]), RowsFile);
 
