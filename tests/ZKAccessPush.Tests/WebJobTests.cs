@@ -58,6 +58,15 @@ namespace ZKAccessPush.Tests
         }
 
         [Fact]
+        public void UploadThatFailsWhileWritingLeavesTheFileFreeForTheNext()
+        {
+            Assert.Throws<HttpRequestException>(() => service.Post("iclock/cdata?SN=DEV3&table=ATTLOG&Stamp=2", "A8\t2026-12-13 09:30:00\t0\t1\t0\t0\n"));
+
+            Assert.Equal("OK", service.Post("iclock/cdata?SN=DEV3&table=ATTLOG&Stamp=2", "8\t2026-12-13 09:30:00\t0\t1\t0\t0\n"));
+            Assert.Equal(new[] { "1;2612130930;0000000008;DEV3" }, Lines(Repository.Instance().MirrorFilename, "DEV3"));
+        }
+
+        [Fact]
         public void CommandsSetDaylightSaving()
         {
             Assert.Equal("C:ID40:SET OPTION DaylightSavingTimeOn=1\nC:ID40:SET OPTION DLSTMode=0\n" +

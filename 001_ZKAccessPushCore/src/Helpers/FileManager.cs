@@ -16,23 +16,24 @@ namespace ZKAccessPush.Core.Helpers
         {
             // Encoding.Default is the system ANSI code page, so the output file depends on the
             // machine's locale.
-            StreamWriter fileWriter = new StreamWriter(filename, true, Encoding.Default);
-
-            foreach(var attendance in attendanceList)
+            using (StreamWriter fileWriter = new StreamWriter(filename, true, Encoding.Default))
             {
-                var direction = Repository.Instance().GetDirection(attendance.AttendanceState, attendance.VerifyMode, attendance.SN);
-                string dateTimeOut = attendance.Timepoint.ToString("yyMMddHHmm");
-                string deviceSN = Repository.Instance().GetDevice(attendance.SN);
-                string cardNo = DataTypeExtensions.MaskLongValue(attendance.UserId, cardMask);
-                // lineFormat fields are {0} direction, {1} yyMMddHHmm time, {2} masked card and
-                // {3} device code.
-                string attOutLine = string.Format(lineFormat, direction, dateTimeOut, cardNo, deviceSN);
+                foreach(var attendance in attendanceList)
+                {
+                    var direction = Repository.Instance().GetDirection(attendance.AttendanceState, attendance.VerifyMode, attendance.SN);
+                    string dateTimeOut = attendance.Timepoint.ToString("yyMMddHHmm");
+                    string deviceSN = Repository.Instance().GetDevice(attendance.SN);
+                    string cardNo = DataTypeExtensions.MaskLongValue(attendance.UserId, cardMask);
+                    // lineFormat fields are {0} direction, {1} yyMMddHHmm time, {2} masked card and
+                    // {3} device code.
+                    string attOutLine = string.Format(lineFormat, direction, dateTimeOut, cardNo, deviceSN);
 
-                fileWriter.WriteLine(attOutLine);
+                    fileWriter.WriteLine(attOutLine);
+                }
+
+                fileWriter.Flush();
+                fileWriter.Close();
             }
-
-            fileWriter.Flush();
-            fileWriter.Close();
         }
 
         public static void AppendAttendanceToQueueFile(List<AttendanceItem> attendanceList, string filename)
