@@ -1,5 +1,7 @@
+using System;
 using Xunit;
 using ZKAccessPush.Core;
+using ZKAccessPush.Core.Helpers;
 
 namespace ZKAccessPush.Tests
 {
@@ -47,6 +49,12 @@ namespace ZKAccessPush.Tests
             Assert.Equal("3", repository.GetDirection("1", "101", "SLAVE1"));
             Assert.Equal("3", repository.GetDirection("1", "112", "SLAVE1"));
             Assert.Equal("9", repository.GetDirection("1", "113", "OTHER"));
+        }
+
+        [Fact]
+        public void DaylightSavingDateIsSentWithMonthAndDayFromZero()
+        {
+            Assert.Equal("0B1E0300", new DateTime(2026, 12, 31, 3, 0, 0).DSTDateTimeToHex());
         }
 
         [Fact]

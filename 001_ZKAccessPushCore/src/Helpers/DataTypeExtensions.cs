@@ -36,12 +36,12 @@ namespace ZKAccessPush.Core.Helpers
                 8           8 bit   Day Valid value from 0-30. A value of 31 means using the last day of the month.
                 16          8 bit   Hour. Valid value from 0-23.
                 24          8 bit   Minute. Valid value from 0-59. */
-            string vMonth = dateTimeValue.Month.IntToHex();
-            string vDay = dateTimeValue.Day.IntToHex();
+            string vMonth = (dateTimeValue.Month - 1).IntToHex();
+            string vDay = (dateTimeValue.Day - 1).IntToHex();
             string vHour = dateTimeValue.Hour.IntToHex();
             string vMinute = dateTimeValue.Minute.IntToHex();
-            // Month is used as 1-12 although the layout note says 0-11; for example 27 March 02:00
-            // gives "031B0200".
+            // Month and day are sent from 0 as the layout note says; for example 27 March 02:00
+            // gives "021A0200".
             return vMonth + vDay + vHour + vMinute;
         }
 
