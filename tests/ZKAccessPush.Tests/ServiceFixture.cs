@@ -11,9 +11,9 @@ using ZKAccessPush.Core;
 namespace ZKAccessPush.Tests
 {
     /// <summary>
-    /// Starts the repository, the SQL Server stand-in and the web server as MainServiceBase.OnStart does, over fresh
-    /// stamps and output files and known mapping files in the test output folder, the folder the
-    /// tests run in.
+    /// Starts the repository, the SQL Server stand-in and the web server as MainServiceBase.OnStart
+    /// does, over fresh stamps and output files and known mapping files in the test output folder,
+    /// the folder the tests run in.
     /// </summary>
     public class ServiceFixture : IDisposable
     {

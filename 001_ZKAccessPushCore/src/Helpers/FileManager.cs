@@ -15,7 +15,8 @@ namespace ZKAccessPush.Core.Helpers
         public static void AppendAttendanceToFile(List<AttendanceItem> attendanceList, string filename, string lineFormat, string cardMask)
         {
             // Encoding.Default is the system ANSI code page, so the output file depends on the
-            // machine's locale.
+            // machine's locale. Leaving the using block flushes and closes the file, also when a
+            // record throws.
             using (StreamWriter fileWriter = new StreamWriter(filename, true, Encoding.Default))
             {
                 foreach(var attendance in attendanceList)
@@ -30,9 +31,6 @@ namespace ZKAccessPush.Core.Helpers
 
                     fileWriter.WriteLine(attOutLine);
                 }
-
-                fileWriter.Flush();
-                fileWriter.Close();
             }
         }
 
