@@ -159,11 +159,11 @@ namespace ZKAccessPush.Core.Controller
             var attendanceStamp =
                 pairs.FirstOrDefault(q => q.Key.Equals("AttStamp", StringComparison.OrdinalIgnoreCase));
             var operationStamp = pairs.FirstOrDefault(q => q.Key.Equals("OpStamp", StringComparison.OrdinalIgnoreCase));
-            var stampImage = pairs.FirstOrDefault(q => q.Key.Equals("Stamp", StringComparison.OrdinalIgnoreCase));
+            var stamp = pairs.FirstOrDefault(q => q.Key.Equals("Stamp", StringComparison.OrdinalIgnoreCase));
 
             if (!string.IsNullOrWhiteSpace(table))
             {
-                Log.Information("Table:{table.Value}", table);
+                Log.Information("Table:{table}", table);
                 var stampValue = 1;
                 // ATTLOG and PHOTOLOG read the Stamp parameter, not AttStamp; other table names
                 // keep the value 1.
@@ -174,11 +174,11 @@ namespace ZKAccessPush.Core.Controller
                 }
                 else if (table == "ATTLOG")
                 {
-                    stampValue = Convert.ToInt32(stampImage.Value);
+                    stampValue = Convert.ToInt32(stamp.Value);
                 }
                 else if (table == "PHOTOLOG")
                 {
-                    stampValue = Convert.ToInt32(stampImage.Value);
+                    stampValue = Convert.ToInt32(stamp.Value);
                 }
 
                 var currentStamp = Repository.Instance().GetDeviceStampInfo(sn, table);
@@ -206,7 +206,7 @@ namespace ZKAccessPush.Core.Controller
         {
             if (!string.IsNullOrWhiteSpace(table))
             {
-                Log.Information("Table:{table.Value}", table);
+                Log.Information("Table:{table}", table);
 
                 Log.Information("Do process values");
                 if (table == "ATTLOG")

@@ -14,7 +14,7 @@ namespace ZKAccessPush.Core.Controller
     {
         public IHttpActionResult Post(string sn)
         {
-            Log.Verbose("devicecmd POST :{Request.Content.ReadAsStringAsync().Result}",
+            Log.Verbose("devicecmd POST :{content}",
                 Request.Content.ReadAsStringAsync().Result);
             var content = Request.Content.ReadAsStringAsync().Result;
             var pairs = Request.GetQueryNameValuePairs();

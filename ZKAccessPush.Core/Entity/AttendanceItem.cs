@@ -16,12 +16,12 @@ namespace ZKAccessPush.Core.Entity
         public string AttendanceState;
         public DateTime Timepoint;
 
-        public AttendanceItem(string sn, string userId, string verifyMode, string inOutMode, DateTime timepoint)
+        public AttendanceItem(string sn, string userId, string verifyMode, string attendanceState, DateTime timepoint)
         {
             SN = sn;
             UserId = userId;
             VerifyMode = verifyMode;
-            AttendanceState = inOutMode;
+            AttendanceState = attendanceState;
             Timepoint = timepoint;
         }
 
