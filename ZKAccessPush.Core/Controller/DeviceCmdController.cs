@@ -7,8 +7,7 @@ using ZKAccessPush.Core.Helpers;
 namespace ZKAccessPush.Core.Controller
 {
     /// <summary>
-    /// Accepts command results from the terminal and always answers OK; the body and query are read
-    /// but not used.
+    /// Accepts command results from the terminal and always answers OK; the body is only logged.
     /// </summary>
     public class DeviceCmdController : ApiController
     {
@@ -16,11 +15,8 @@ namespace ZKAccessPush.Core.Controller
         {
             Log.Verbose("devicecmd POST :{content}",
                 Request.Content.ReadAsStringAsync().Result);
-            var content = Request.Content.ReadAsStringAsync().Result;
-            var pairs = Request.GetQueryNameValuePairs();
 
-            var message = "OK";
-            return Ok(message);
+            return Ok("OK");
         }
     }
 }

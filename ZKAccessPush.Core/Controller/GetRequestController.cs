@@ -28,16 +28,11 @@ namespace ZKAccessPush.Core.Controller
             // Daylight saving is switched on and the mode set before the start and end times are
             // sent.
             sb.Append("C:ID40:SET OPTION DaylightSavingTimeOn=1\n");
-            sb.Append($"C:ID40:SET OPTION DLSTMode=0\n");
+            sb.Append("C:ID40:SET OPTION DLSTMode=0\n");
+            sb.Append($"C:ID40:SET OPTION DaylightSavingTime={Repository.GetDSTDaylightSavingTime()}\n");
+            sb.Append($"C:ID40:SET OPTION StandardTime={Repository.GetDSTStandardTime()}\n");
 
-            var dST_DaylightSavingTime = Repository.GetDSTDaylightSavingTime();
-            sb.Append($"C:ID40:SET OPTION DaylightSavingTime={dST_DaylightSavingTime}\n");
-
-            var dST_StandardTime = Repository.GetDSTStandardTime();
-            sb.Append($"C:ID40:SET OPTION StandardTime={dST_StandardTime}\n");
-
-            var message = sb.ToString();
-            return Ok(message);
+            return Ok(sb.ToString());
         }
     }
 }
