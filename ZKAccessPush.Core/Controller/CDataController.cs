@@ -127,8 +127,7 @@ namespace ZKAccessPush.Core.Controller
             var minute = Convert.ToInt32(value.Substring(14, 2));
             var second = Convert.ToInt32(value.Substring(17, 2));
 
-            var newDate = new DateTime(year, month, day, hour, minute, second);
-            return newDate;
+            return new DateTime(year, month, day, hour, minute, second);
         }
 
         public IHttpActionResult Post()
@@ -156,8 +155,6 @@ namespace ZKAccessPush.Core.Controller
         private void ProcessUsingStamps(string sn, string content, IEnumerable<KeyValuePair<string, string>> pairs,
             string table)
         {
-            var attendanceStamp =
-                pairs.FirstOrDefault(q => q.Key.Equals("AttStamp", StringComparison.OrdinalIgnoreCase));
             var operationStamp = pairs.FirstOrDefault(q => q.Key.Equals("OpStamp", StringComparison.OrdinalIgnoreCase));
             var stamp = pairs.FirstOrDefault(q => q.Key.Equals("Stamp", StringComparison.OrdinalIgnoreCase));
 
@@ -220,15 +217,7 @@ namespace ZKAccessPush.Core.Controller
         /// </summary>
         private void ProcessContent(string sn, string content)
         {
-            var page = new List<AttendanceItem>();
-            try
-            {
-                page.AddRange(ParseContent(sn, content));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            var page = ParseContent(sn, content);
 
             //append logs to file
             FileManager.AppendAttendanceToFile(page, Repository.Instance().MainFilename, Repository.Instance().FileFormat, Repository.Instance().CardMask);
