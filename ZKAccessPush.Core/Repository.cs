@@ -331,7 +331,7 @@ namespace ZKAccessPush.Core
                 try
                 {
                     isPollingRunning = true;
-                    if (IsSQLReady() == true)
+                    if (IsSQLReady())
                     {
                         Log.Verbose("Start processing queue");
                         // Process files in queue...
@@ -524,29 +524,22 @@ namespace ZKAccessPush.Core
         private bool StoreToDB(IEnumerable<AttendanceItem> items)
         {
             int total = 0;
-            try
+            using (var transactionScope = new TransactionScope())
             {
-                using (var transactionScope = new TransactionScope())
+                // The connection was opened before the scope, so it is enlisted by hand.
+                sqlServerConnection.EnlistTransaction(Transaction.Current);
+                using (var cmd = sqlServerConnection.CreateCommand())
                 {
-                    // The connection was opened before the scope, so it is enlisted by hand.
-                    sqlServerConnection.EnlistTransaction(Transaction.Current);
-                    using (var cmd = sqlServerConnection.CreateCommand())
+                    PrepareCommand(cmd, INSERT_STATMENT);
+                    foreach (var item in items)
                     {
-                        PrepareCommand(cmd, INSERT_STATMENT);
-                        foreach (var item in items)
-                        {
-                            // AssignParameters works out direction, device and masked card itself,
-                            // so the same mapping is used for the file output and the database.
-                            item.AssignParameters(cmd, CardMask);
-                            total += cmd.ExecuteNonQuery();
-                        }
+                        // AssignParameters works out direction, device and masked card itself,
+                        // so the same mapping is used for the file output and the database.
+                        item.AssignParameters(cmd, CardMask);
+                        total += cmd.ExecuteNonQuery();
                     }
-                    transactionScope.Complete();
                 }
-            }
-            catch (Exception)
-            {
-                throw;
+                transactionScope.Complete();
             }
 
             // Counts rows affected; false means some insert touched no row even though no
