@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,23 +19,31 @@ namespace ZKAccessPush.Tests
             this.service = service;
         }
 
-        [Fact]
-        public void QueuedPunchIsStoredIntoDboIoOnTheNextTick()
+        /// <summary>
+        /// Runs the polling timer until done holds or the time is up.
+        /// </summary>
+        private static void PollUntil(Func<bool> done, int timeoutMilliseconds)
         {
-            service.Post("iclock/cdata?SN=DB1&table=ATTLOG&Stamp=2", "77\t2026-12-13 11:00:00\t1\t1\t0\t0\n");
-            Assert.NotEmpty(FileManager.GetQueueFiles());
-
             Repository.Instance().StartPolling();
             try
             {
                 var clock = Stopwatch.StartNew();
-                while (FileManager.GetQueueFiles().Any() && clock.ElapsedMilliseconds < 10000)
+                while (!done() && clock.ElapsedMilliseconds < timeoutMilliseconds)
                     Thread.Sleep(100);
             }
             finally
             {
                 Repository.Instance().EndPolling();
             }
+        }
+
+        [Fact]
+        public void QueuedPunchIsStoredIntoDboIoOnTheNextTick()
+        {
+            service.Post("iclock/cdata?SN=DB1&table=ATTLOG&Stamp=2", "77\t2026-12-13 11:00:00\t1\t1\t0\t0\n");
+            Assert.NotEmpty(FileManager.GetQueueFiles());
+
+            PollUntil(() => !FileManager.GetQueueFiles().Any(), 10000);
 
             Assert.Empty(FileManager.GetQueueFiles());
             Assert.Contains("dbo.IO\tio_card=0000000077\tio_dt=2026-12-13 11:00:00.000\tio_io=2\tcc_pos=ADING-DOCK",
@@ -50,15 +59,7 @@ namespace ZKAccessPush.Tests
                 "78\t2026-12-13 12:00:00\t1\t1\t0\t0\n79\t1700-12-13 12:00:00\t1\t1\t0\t0\n");
             var queueFile = Assert.Single(FileManager.GetQueueFiles().Except(queued));
 
-            Repository.Instance().StartPolling();
-            try
-            {
-                Thread.Sleep(3000);
-            }
-            finally
-            {
-                Repository.Instance().EndPolling();
-            }
+            PollUntil(() => false, 3000);
 
             Assert.True(File.Exists(queueFile));
             FileManager.DeleteQueueFile(queueFile);
